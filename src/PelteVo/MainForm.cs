@@ -118,9 +118,22 @@ internal class MainForm : Form
         InitializeComponent();
         Load += MainForm_Load;
         Resize += (_, _) => LayoutHostedApps();
-        DpiChanged += (_, _) => LayoutHostedApps();
+        if (HasDeviceDpi)
+        {
+            HookDpiChanged();
+        }
+
         FormClosed += (_, _) => DisposeToastTimer();
     }
+
+    // O Windows Forms do Mono não tem DpiChanged nem DeviceDpi: cada uso fica num método próprio, chamado só onde existem.
+    private static readonly bool HasDeviceDpi = typeof(Control).GetProperty("DeviceDpi") is not null;
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void HookDpiChanged() => DpiChanged += (_, _) => LayoutHostedApps();
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private int ReadDeviceDpi() => _hostContainerPanel.DeviceDpi;
 
     public void NotifyTrayUpdatePrinterMenu()
     {
@@ -602,7 +615,7 @@ internal class MainForm : Form
             return;
         }
 
-        int dpi = _hostContainerPanel.DeviceDpi;
+        int dpi = HasDeviceDpi ? ReadDeviceDpi() : 0;
         foreach (HostedWebApp h in _hostedApps.Values)
         {
             DashboardViewConfig v = h.Config.View;

@@ -12,6 +12,8 @@ internal enum VelopackUpdateResult
 	Failed,
 }
 
+internal sealed record VelopackUpdateOutcome(VelopackUpdateResult Result, string? ErrorDetail);
+
 internal static class VelopackUpdateRunner
 {
 	/// <summary>Verifica atualizações (feed HTTPS) e baixa o pacote se houver versão nova.</summary>
