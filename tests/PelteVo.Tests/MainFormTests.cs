@@ -181,6 +181,9 @@ public class MainFormTests : IDisposable
         Assert.Equal("true", Js("a", "sendToPrinter('Olá ação')"));
         Assert.Equal(Encoding.GetEncoding(850).GetBytes("Olá ação"), WaitForBytes("Cupom", before, 8));
 
+        Js("a", "setPrinter('Inexistente')");
+        Assert.Equal("false", Js("a", "sendToPrinter('x')"));
+
         Js("a", "setPrinter('Balcao')");
         var printerJson = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PelteVo", "printer.json");
         Assert.Equal("{\"Printer\":\"Balcao\"}", File.ReadAllText(printerJson));
@@ -189,10 +192,7 @@ public class MainFormTests : IDisposable
         Assert.Equal(new byte[] { 27, 64, 200, 10 }, WaitForBytes("Balcao", before, 4));
         Assert.Equal("true", Js("a", "sendRawToPrinter('data:application/octet-stream;base64,G0AK')"));
         Assert.Equal(new byte[] { 27, 64, 200, 10, 27, 64, 10 }, WaitForBytes("Balcao", before, 7));
-
         Assert.Equal("false", Js("a", "sendRawToPrinter('@@@')"));
         Assert.Equal("false", Js("a", "sendToPrinter('')"));
-        Js("a", "setPrinter('Inexistente')");
-        Assert.Equal("false", Js("a", "sendToPrinter('x')"));
     }
 }
