@@ -5,19 +5,19 @@ namespace PelteVo.Configuration;
 public sealed class DashboardViewConfig
 {
 	[JsonPropertyName("width")]
-	[JsonConverter(typeof(DimensionElementConverter))]
+	[JsonConverter(typeof(DimensionSpecJsonConverter))]
 	public DimensionSpec Width { get; set; } = new PercentDimension(100);
 
 	[JsonPropertyName("height")]
-	[JsonConverter(typeof(DimensionElementConverter))]
+	[JsonConverter(typeof(DimensionSpecJsonConverter))]
 	public DimensionSpec Height { get; set; } = new PercentDimension(100);
 
 	[JsonPropertyName("x")]
-	[JsonConverter(typeof(DimensionElementConverter))]
+	[JsonConverter(typeof(DimensionSpecJsonConverter))]
 	public DimensionSpec X { get; set; } = new PixelsDimension(0);
 
 	[JsonPropertyName("y")]
-	[JsonConverter(typeof(DimensionElementConverter))]
+	[JsonConverter(typeof(DimensionSpecJsonConverter))]
 	public DimensionSpec Y { get; set; } = new PixelsDimension(0);
 
 	[JsonPropertyName("visibled")]

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace PelteVo.Configuration;
 
-internal sealed class DimensionElementConverter : JsonConverter<DimensionSpec>
+internal sealed class DimensionSpecJsonConverter : JsonConverter<DimensionSpec>
 {
 	public override DimensionSpec Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
 	{
