@@ -487,7 +487,6 @@ internal class MainForm : Form
 
         webView.CoreWebView2.AddHostObjectToScript("DotNetCommunication", _hostBridge!);
 
-        DashboardAppEntry entryCopy = entry;
         webView.CoreWebView2.NavigationCompleted += async (_, args) =>
         {
             if (!args.IsSuccess)
@@ -495,8 +494,8 @@ internal class MainForm : Form
                 return;
             }
 
-            await OnNavigationCompletedInjectAsync(hosted, entryCopy);
-            if (string.Equals(entryCopy.Id, _splashAppId, StringComparison.Ordinal))
+            await OnNavigationCompletedInjectAsync(hosted, entry);
+            if (string.Equals(entry.Id, _splashAppId, StringComparison.Ordinal))
             {
                 BeginInvoke(new Action(HideSplash));
             }
@@ -840,16 +839,15 @@ internal class MainForm : Form
             const int LogoWidthPx = 260;
             const double LogoHeight = 79.71314239501953;
 
-            int logoWPx = LogoWidthPx;
             int logoHPx = (int)Math.Round(LogoHeight);
-            Bitmap? bitmap = TryRenderSvgLogoTransparent(logoPath, logoWPx, logoHPx);
+            Bitmap? bitmap = TryRenderSvgLogoTransparent(logoPath, LogoWidthPx, logoHPx);
             if (bitmap is not null)
             {
                 pictureBox = new PictureBox
                 {
                     Image = bitmap,
                     SizeMode = PictureBoxSizeMode.Zoom,
-                    Size = new Size(logoWPx, logoHPx),
+                    Size = new Size(LogoWidthPx, logoHPx),
                     BackColor = Color.Transparent,
                     Anchor = AnchorStyles.None,
                 };

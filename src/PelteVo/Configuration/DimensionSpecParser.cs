@@ -31,8 +31,7 @@ public static class DimensionSpecParser
 			if (afterPct.StartsWith('-') && s.EndsWith("px", StringComparison.OrdinalIgnoreCase))
 			{
 				var pPart = s[..pctIdx].Trim();
-				var mPart = s[(pctIdx + 1)..].TrimStart();
-				var subPx = int.Parse(mPart[1..].Trim().Replace("px", "", StringComparison.OrdinalIgnoreCase).Trim(), CultureInfo.InvariantCulture);
+				var subPx = int.Parse(afterPct[1..].Trim().Replace("px", "", StringComparison.OrdinalIgnoreCase).Trim(), CultureInfo.InvariantCulture);
 				var pct = double.Parse(pPart, CultureInfo.InvariantCulture);
 
 				return new PercentMinusPixelsDimension(pct, subPx);
